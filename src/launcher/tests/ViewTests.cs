@@ -33,6 +33,12 @@ public class ViewTests {
             if (type != "FrameworkElement") Assert.Equal(type, named[name].Name.LocalName);
         }
         Assert.Equal(5, named["NewsGrid"].Descendants(root.Name.Namespace + "ColumnDefinition").Count());
+        // it starts as ShowPage(false) leaves it, and OnlineBar grows from the left of its track
+        Assert.Equal("Visible", (string)named["PageHome"].Attribute("Visibility") ?? "Visible");
+        Assert.Equal("Collapsed", (string)named["PageSettings"].Attribute("Visibility"));
+        Assert.Equal("on", (string)named["NavHome"].Attribute("Tag"));
+        Assert.Null(named["NavSettings"].Attribute("Tag"));
+        Assert.Equal("Left", (string)named["OnlineBar"].Attribute("HorizontalAlignment"));
 
         var keyed = root.Elements(root.Name + ".Resources").Elements()
             .Where(e => e.Attribute(X + "Key") != null).ToDictionary(e => (string)e.Attribute(X + "Key"));
