@@ -322,7 +322,7 @@ internal class LauncherWindow : Window {
         ThreadPool.QueueUserWorkItem(delegate {
             try {
                 var wc = new WebClient { Encoding = Encoding.UTF8 };
-                var arr = (ArrayList)new JavaScriptSerializer().Deserialize<ArrayList>(wc.DownloadString(Cfg.NewsUrl));
+                var arr = new JavaScriptSerializer().Deserialize<ArrayList>(wc.DownloadString(Cfg.NewsUrl));
                 var list = new List<News>();
                 foreach (Dictionary<string, object> d in arr) list.Add(new News(Str(d, "tag"), Str(d, "title"), Str(d, "text")));
                 if (list.Count > 0) Dispatcher.BeginInvoke(new Action(() => BuildNews(list)));
