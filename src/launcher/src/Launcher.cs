@@ -40,7 +40,7 @@ internal static class Cfg {
     public static string ConnectUrl { get { return "fivem://connect/" + Host + ":" + Port; } }
 }
 
-internal class News { public string tag, title, text; public News(string a, string b, string c){tag=a;title=b;text=c;} }
+internal class News { public string tag, title, text; public News(string tag, string title, string text){this.tag=tag;this.title=title;this.text=text;} }
 
 internal static class Program {
     [STAThread]
@@ -202,8 +202,8 @@ internal class LauncherWindow : Window {
 
     // FiveM keeps downloaded server resources + asset cache.
     void ClearCache() {
-        string stock = FiveMDir();
-        if (stock.Length == 0) { Hint("FiveM не знайдено.", false); return; }
+        string fivem = FiveMDir();
+        if (fivem.Length == 0) { Hint("FiveM не знайдено.", false); return; }
         foreach (var p in Process.GetProcesses()) {
             string pn; try { pn = p.ProcessName; } catch { continue; }
             if (pn.StartsWith("FiveM", StringComparison.OrdinalIgnoreCase)) {
@@ -215,7 +215,7 @@ internal class LauncherWindow : Window {
             "ObtaBex", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         int cleared = 0;
         foreach (var sub in new[] { @"FiveM.app\data\cache", @"FiveM.app\data\server-cache", @"FiveM.app\data\server-cache-priv" }) {
-            string dir = Path.Combine(stock, sub);
+            string dir = Path.Combine(fivem, sub);
             try { if (Directory.Exists(dir)) { Directory.Delete(dir, true); cleared++; } } catch { }
         }
         Hint(cleared > 0 ? "Кеш очищено. Тепер натисни ГРАТИ." : "Кеш уже порожній.", true);
